@@ -173,7 +173,7 @@ internal sealed class DesktopVoiceMeter : System.IDisposable
             : reading.Detected ? "DETECTED" : "WHISPER");
         SetText(_values, $"LEVEL {reading.Level:F3}    TALK {_settings.VoiceRevealThreshold:F3}    LOUD {_settings.VoiceLoudThreshold:F3}");
         string status = !reading.Available ? input.Status
-            : (_settings.Mode == ScanMode.Voice
+            : (_settings.Mode == ScanMode.EchoLocation
                 ? "Your mic level; received chat volume can differ."
                 : "Scan mode: voice does not reveal players.");
         // Long status text is cut to 51 characters plus an ellipsis, so the note is at most 54

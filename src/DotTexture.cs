@@ -1,8 +1,5 @@
 namespace Echolocation;
 
-/// <summary>The exact static HUD boundary vocabulary.</summary>
-internal enum DotShape { Circle, Triangle, Square }
-
 internal static class DotShapes
 {
     /// <summary>Normalizes old/invalid per-player overrides to the safe radar shape.</summary>

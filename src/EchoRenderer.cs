@@ -171,7 +171,7 @@ internal sealed class EchoRenderer : IDisposable
             for (int i = 0; i < _pulseCount; ++i)
                 if (_pulses[i].Kind == EchoKind.Monster) return false;
         bool ambient = echo.Kind == EchoKind.Ambient;
-        bool automatic = ambient || (_settings.OptimizeAutomaticEchoes && !clap && echo.Kind != EchoKind.Monster);
+        bool automatic = ambient || (_settings.OptimizeAutomaticEchoes && !clap && echo.Kind is not (EchoKind.Monster or EchoKind.Manual));
         SoundEmitterSurface emitter = echo.Kind == EchoKind.World
             ? echo.SurfaceEmission : null;
         if (emitter is { Count: 0 }) emitter = null;

@@ -4,6 +4,9 @@ using Il2CppSLZ.Marrow.Utilities;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(Echolocation.EcholocationMod), "EchoLocation-MM", "2.5.6", "SyneRex")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace Echolocation;
 public sealed class EcholocationMod : MelonMod
 {

@@ -12,7 +12,8 @@ internal enum EchoKind
     Footstep,
     World,
     Voice,
-    Ambient
+    Ambient,
+    Monster
 }
 
 /// <summary>

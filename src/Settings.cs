@@ -110,10 +110,10 @@ internal sealed class Settings {
     public ScanMode Mode { get => (ScanMode)Math.Clamp(_scanMode.Value, 0, 3); set => _scanMode.Value = Math.Clamp((int)value, 0, 3); }
 
     /// <summary>
-    /// In LiDAR mode the shortcut is fixed to a double right grip. Sonar and Both disable it. Only
+    /// In LiDAR mode the shortcut is fixed to a double right grip. Sonar and Radar disable it. Only
     /// the remaining mode uses the user's Shortcut choice.
     /// </summary>
-    public PulseShortcut ActiveShortcut => Mode switch { ScanMode.LiDAR => PulseShortcut.DoubleRightGrip, ScanMode.Sonar or ScanMode.Both => PulseShortcut.Disabled, _ => Shortcut };
+    public PulseShortcut ActiveShortcut => Mode switch { ScanMode.LiDAR => PulseShortcut.DoubleRightGrip, ScanMode.Sonar or ScanMode.Radar => PulseShortcut.Disabled, _ => Shortcut };
 
     public bool ShortcutActive => Mode == ScanMode.LiDAR || ((int)Mode == 0 && DoubleClapEnabled);
 
