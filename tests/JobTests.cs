@@ -69,16 +69,22 @@ public class JobTests
     [Theory]
     [InlineData("EchoLocation")]
     [InlineData("LiDAR")]
-    public void Manual_pulse_from_the_menu_and_F5_reveals_the_room(string mode)
+    [InlineData("Sonar")]
+    [InlineData("Radar")]
+    public void Manual_pulse_from_the_menu_and_F5_works_in_each_mode(string name)
     {
         using var game = new Session();
-        game.Mode(Enum.Parse<ScanMode>(mode));
-        Assert.Equal(0, game.Dots());
-        game.Press("Send Pulse / Scan");
+        var mode = Enum.Parse<ScanMode>(name);
+        game.Mode(mode);
+        // Sonar and Radar scan by themselves; the other modes wait for a pulse.
+        if (mode is ScanMode.EchoLocation or ScanMode.LiDAR) Assert.Equal(0, game.Dots());
+        game.Press(mode == ScanMode.Radar ? "Restart Radar Scan" : "Send Pulse / Scan");
         game.Loader.Run(.5f);
         int menuPulse = game.Dots();
         game.Loader.Run(12f);
         game.Key(KeyCode.F5);
+        // A restarted Radar scan shows nothing until its first rings are cast again.
+        if (mode == ScanMode.Radar) Assert.Empty(game.DrawnDots());
         game.Loader.Run(.5f);
         Assert.True(menuPulse > 100 && game.Dots() > 100, $"{menuPulse} then {game.Dots()}");
     }
@@ -341,5 +347,195 @@ public class JobTests
         game.Press("Test Pulse Sound");
         var played = UnityEngine.Object.Live.OfType<AudioSource>().Single(s => s.name == "Echolocation.PulseAudio").OneShots.Single();
         Assert.Equal(("Echolocation.Sonar", .4f), (played.Clip.name, played.Volume));
+    }
+
+    [Fact]
+    public void A_fired_gun_leaves_a_fading_bullet_trail()
+    {
+        using var game = new Session();
+        World.SpawnGun(new Vector3(.2f, 1.2f, .4f), North).Fire();
+        game.Loader.Frame();
+        bool Trail() => Graphics.Draws.Any(d => d.Mesh.name == "Echolocation.LocatorBatch");
+        Assert.True(Trail());
+        Assert.Equal(1, game.Count("captured shots"));
+        game.Loader.Run(.7f);
+        Assert.False(Trail());
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Impact_dot_highlight_tints_the_dots_where_the_player_hits(bool headset)
+    {
+        using var game = new Session(beforeLoad: () => Application.platform = headset ? RuntimePlatform.Android : RuntimePlatform.WindowsPlayer);
+        game.Set("Impact Dot Highlight", true);
+        game.Press("Send Pulse / Scan");
+        game.Loader.Run(.4f);
+        var wall = UnityEngine.Object.Live.OfType<BoxCollider>().Single(c => c.name == "Wall North");
+        var hit = new Vector3(0f, 1.2f, 6f);
+        bool Yellow() => game.DrawnDots().Any(d => Vector3.Distance(d.Position, hit) < .6f && d.Color.b < d.Color.g * .6f);
+        Assert.False(Yellow());
+        World.Collide(game.Rig.Body, wall, hit, -North, North * 3f);
+        // The highlight fades in over its first 0.06 s.
+        game.Loader.Run(.1f);
+        Assert.True(Yellow());
+        Assert.Contains(headset ? "Quest collector events=1; hits=1" : "PC collision hooks; hits=1", game.Diagnostic("Impact dots: (.*)"));
+    }
+
+    [Fact]
+    public void A_remote_voice_echoes_and_reveals_its_player_near_live_dots()
+    {
+        using var game = new Session();
+        var remote = game.Remote(new Vector3(0f, 0f, 3f), 7);
+        var voice = new GameObject("Voice Source 7").AddComponent<LabFusion.Voice.VoiceSource>();
+        voice.transform.SetParent(remote.Head, false);
+        voice.ID = 7;
+        voice.AudioSource = voice.gameObject.AddComponent<AudioSource>();
+        LabFusion.Voice.VoiceSourceManager.ActiveVoices.Add(voice);
+        game.Key(KeyCode.F5);
+        game.Loader.Run(.4f);
+        Assert.Equal(1f, voice.AudioSource.volume, 2);
+        voice.Playing = true;
+        voice.Amplitude = .05f;
+        game.Loader.Run(.3f);
+        Assert.Equal(1, game.Count("voice"));
+        Assert.Contains(Graphics.Draws, d => d.Mesh.name == "Echolocation.PlayerEcho");
+        voice.Playing = false;
+        game.Loader.Run(3f);
+        // Without live dots near it, the voice is not heard.
+        Assert.Equal(0f, voice.AudioSource.volume);
+        Assert.DoesNotContain(Graphics.Draws, d => d.Mesh.name == "Echolocation.PlayerEcho");
+        LabFusion.Voice.VoiceSourceManager.ActiveVoices.Clear();
+        game.Loader.Run(.1f);
+        Assert.Equal(1f, voice.AudioSource.volume);
+    }
+
+    [Theory]
+    [InlineData("LiDAR")]
+    [InlineData("Radar")]
+    public void Scanners_reveal_remote_players_they_reach(string mode)
+    {
+        using var game = new Session();
+        game.Remote(new Vector3(0f, 0f, 3f), 7);
+        game.Mode(Enum.Parse<ScanMode>(mode));
+        game.Key(KeyCode.F5);
+        Assert.True(game.Until(() => Graphics.Draws.Any(d => d.Mesh.name == "Echolocation.PlayerEcho"), 6f));
+    }
+
+    [Fact]
+    public void Running_remote_players_leave_footprints()
+    {
+        using var game = new Session();
+        var remote = game.Remote(new Vector3(-3f, 0f, -3f), 7);
+        game.Set("Reveal Running Players", true);
+        game.Key(KeyCode.F5);
+        game.Loader.Run(.3f);
+        bool prints = false;
+        for (int frame = 0; frame < 60; frame++)
+        {
+            remote.Manager.transform.position += North * (5f * Loader.FrameSeconds);
+            game.Loader.Frame();
+            prints |= Graphics.Draws.Any(d => d.Mesh.name == "Echolocation.LocatorBatch");
+        }
+        Assert.True(prints);
+    }
+
+    [Fact]
+    public void Voice_meters_show_the_speech_level()
+    {
+        using var game = new Session(beforeLoad: () => Microphone.devices = new[] { "Headset Microphone" });
+        game.Set("Spectator Voice Meter", true);
+        string State() => UnityEngine.Object.Live.OfType<UnityEngine.UI.Text>().Single(t => t.name == "State").text;
+        game.Speak(.01f, .4f);
+        Assert.Equal("WHISPER", State());
+        game.Speak(.05f, .2f);
+        Assert.Equal("DETECTED", State());
+        game.Speak(.2f, .2f);
+        Assert.Equal("LOUD", State());
+        UnityEngine.XR.XRSettings.enabled = true;
+        game.Rig.Camera.stereoEnabled = true;
+        game.Set("VR Voice Meter", true);
+        game.Speak(.05f, .3f);
+        var capsule = UnityEngine.Object.Live.OfType<UnityEngine.UI.RawImage>().Single(i => i.name == "Status");
+        Assert.True(capsule.isActiveAndEnabled);
+        Assert.Equal(new Color(1f, .82f, .12f, .95f), capsule.color);
+    }
+
+    [Fact]
+    public void Print_input_levels_reports_the_running_parts()
+    {
+        using var game = new Session();
+        int from = game.Log.Count();
+        game.Press("Print Input Levels");
+        var lines = game.Log.Skip(from).ToList();
+        Assert.Equal(21, lines.Count);
+        Assert.Contains("[EchoLocation-MM] Enabled=True; mode=EchoLocation; rig=True; renderer=True; dots=0", lines);
+        Assert.Contains("[EchoLocation-MM] Accepted pulses: manual=0, microphone=0, footsteps=0, world=0, voice=0", lines);
+    }
+
+    [Fact]
+    public void The_microphone_device_index_and_restart_choose_the_device()
+    {
+        using var game = new Session(beforeLoad: () => Microphone.devices = new[] { "Desk Microphone", "Headset Microphone" });
+        string Status() => game.Diagnostic("Microphone: ([^;]*)");
+        Assert.Equal("Listening: default microphone", Status());
+        game.Set("Mic Device (-1 = Default)", 1);
+        game.Loader.Run(.1f);
+        Assert.Equal("Listening: Headset Microphone", Status());
+        Assert.True(Microphone.IsRecording("Headset Microphone"));
+        game.Set("Mic Device (-1 = Default)", 2);
+        game.Loader.Run(.1f);
+        Assert.Equal("Microphone device index is out of range", Status());
+        Microphone.devices = new[] { "Desk Microphone", "Headset Microphone", "USB Microphone" };
+        game.Press("Restart Mic / Refresh Fusion");
+        game.Loader.Run(.1f);
+        Assert.Equal("Listening: USB Microphone", Status());
+    }
+
+    [Fact]
+    public void A_scene_change_restarts_on_the_new_rig_and_unloading_cleans_up()
+    {
+        using var game = new Session();
+        game.Set("Impact Dot Highlight", true);
+        game.Key(KeyCode.F5);
+        game.Loader.Run(.3f);
+        Assert.True(game.Dots() > 0);
+        var collide = typeof(Il2CppSLZ.Marrow.CollisionCollector).GetMethod("OnCollisionEnter");
+        Assert.Single(HarmonyLib.Harmony.GetPatchInfo(collide).Postfixes);
+        PlayerRig next = null;
+        UnityEngine.SceneManagement.SceneManager.LoadScene(2, "Hall", () =>
+        {
+            World.Room(20f, 5f, 20f);
+            next = World.SpawnRig("Player", new Vector3(4f, 0f, 4f), true);
+        });
+        Assert.Equal(0, game.Dots());
+        Assert.Null(UnityEngine.Object.Live.OfType<BoxCollider>().FirstOrDefault(c => c.name == "Crate"));
+        game.Loader.Run(1.2f);
+        game.Key(KeyCode.F5);
+        game.Loader.Run(.4f);
+        Assert.True(game.Dots() > 0);
+        Assert.Contains(game.DrawnDots(), d => d.Position.x > 9.9f);
+        game.Loader.Quit();
+        Assert.Empty(HarmonyLib.Harmony.GetPatchInfo(collide).Postfixes);
+        Assert.DoesNotContain(UnityEngine.Object.Live, o => o.name == "Echolocation.PulseAudio");
+    }
+
+    [Fact]
+    public void On_the_headset_the_microphone_waits_for_permission_and_game_shaders_stand_in()
+    {
+        using var game = new Session(beforeLoad: () =>
+        {
+            Application.platform = RuntimePlatform.Android;
+            Microphone.devices = new[] { "Headset Microphone" };
+        });
+        game.Speak(.2f, .3f);
+        Assert.Equal(new[] { "android.permission.RECORD_AUDIO" }, UnityEngine.Android.Permission.Requested);
+        Assert.Equal(0, game.Count("microphone"));
+        UnityEngine.Android.Permission.Granted.Add("android.permission.RECORD_AUDIO");
+        game.Speak(.2f, .4f);
+        Assert.Equal(1, game.Count("microphone"));
+        Assert.True(game.Dots() > 0);
+        Assert.StartsWith("Android shader bundle missing; using game shaders", game.Diagnostic("Quest shaders: (.*)"));
+        Assert.Throws<InvalidOperationException>(() => game.Element<BoolElement>("Desktop F5 / F6 Hotkeys"));
     }
 }

@@ -24,6 +24,7 @@ internal sealed class Session : IDisposable
     {
         Folder = folder ?? Path.Combine(Path.GetTempPath(), "echolocation-tests", Guid.NewGuid().ToString("N"));
         Loader = Loader.Start(Folder);
+        NoFusionSession();
         beforeLoad?.Invoke();
         World.Room(12f, 4f, 12f);
         Crate = World.Prop("Crate", new Vector3(1.5f, .4f, 2f), Vector3.one * .8f);
@@ -31,6 +32,28 @@ internal sealed class Session : IDisposable
         Rig = World.SpawnRig("Player", Vector3.zero, true);
         Loader.Load(typeof(EcholocationMod).Assembly);
         if (ready) Loader.Run(1.2f);
+    }
+
+    private static void NoFusionSession()
+    {
+        LabFusion.Network.NetworkInfo.HasServer = false;
+        LabFusion.Voice.VoiceInfo.VoiceManager = null;
+        LabFusion.Voice.VoiceSourceManager.ActiveVoices.Clear();
+        LabFusion.Entities.NetworkPlayer.Players.Clear();
+    }
+
+    /// <summary>Joins a Fusion server with voice chat, and adds a remote player standing here.</summary>
+    public PlayerRig Remote(Vector3 position, byte id)
+    {
+        LabFusion.Network.NetworkInfo.HasServer = true;
+        LabFusion.Voice.VoiceInfo.VoiceManager = new object();
+        var rig = World.SpawnRig("Remote " + id, position, false);
+        LabFusion.Entities.NetworkPlayer.Players.Add(new LabFusion.Entities.NetworkPlayer
+        {
+            PlayerID = new LabFusion.Player.PlayerID { SmallID = id },
+            RigRefs = new LabFusion.Entities.RigRefs { RigManager = rig.Manager, Head = rig.Head }
+        });
+        return rig;
     }
 
     public T Element<T>(string name) where T : Element =>
