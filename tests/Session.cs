@@ -19,6 +19,7 @@ internal sealed class Session : IDisposable
     public readonly Loader Loader;
     public readonly PlayerRig Rig;
     public readonly GameObject Crate;
+    public readonly MelonMod Mod;
 
     public Session(bool ready = true, string folder = null, Action beforeLoad = null)
     {
@@ -30,7 +31,7 @@ internal sealed class Session : IDisposable
         Crate = World.Prop("Crate", new Vector3(1.5f, .4f, 2f), Vector3.one * .8f);
         AudioPool.Create(8);
         Rig = World.SpawnRig("Player", Vector3.zero, true);
-        Loader.Load(typeof(EcholocationMod).Assembly);
+        Mod = Loader.Load(typeof(EcholocationMod).Assembly);
         if (ready) Loader.Run(1.2f);
     }
 
