@@ -255,6 +255,9 @@ public class JobTests
         Assert.True(dots.Count > 1000);
         // The sweep spans 55 degrees either side of the view, north here.
         Assert.All(dots, d => Assert.True(d.Position.z > MathF.Abs(d.Position.x) / 1.5f, d.Position.ToString()));
+        // LiDAR returns hold for their own lifetime, 10 s by default.
+        game.Loader.Run(4f);
+        Assert.Equal(dots.Count, game.DrawnDots().Count);
     }
 
     [Fact]

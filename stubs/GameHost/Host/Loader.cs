@@ -29,6 +29,7 @@ namespace GameHost
             BoneLib.Player.RigManager = null; BoneLib.Hooking.Reset(); BoneLib.BoneMenu.UI.GUIMenu.Instance = null;
             Page.Reset(); Menu.Reset(); SceneManager.Reset();
             Il2CppSLZ.Marrow.Utilities.MarrowGame.xr = null;
+            Il2CppSLZ.Marrow.Pool.AudioPool.Create(0);
             MelonPreferences.Reset(gameDirectory);
             return new Loader();
         }

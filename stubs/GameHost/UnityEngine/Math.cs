@@ -186,8 +186,6 @@ namespace UnityEngine
         public Vector3 center;
         public Vector3 extents;
         public Vector3 size => extents * 2f;
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
         public bool Contains(Vector3 p) =>
             MathF.Abs(p.x - center.x) <= extents.x && MathF.Abs(p.y - center.y) <= extents.y && MathF.Abs(p.z - center.z) <= extents.z;
     }

@@ -49,8 +49,7 @@ namespace UnityEngine
         {
             var found = new List<T>();
             foreach (var o in s_live)
-                if (o is T t && (o.hideFlags & HideFlags.DontSave) == 0
-                    && (o is not Component c || c.gameObject.activeInHierarchy && (o is not Behaviour b || b.enabled)))
+                if (o is T t && (o.hideFlags & HideFlags.DontSave) == 0 && (o is not Component c || c.gameObject.activeInHierarchy))
                     found.Add(t);
             return new Il2CppReferenceArray<T>(found.ToArray());
         }
@@ -236,6 +235,15 @@ namespace UnityEngine
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
         public Vector3 InverseTransformPoint(Vector3 point) { Refresh(); return _toLocal.MultiplyPoint3x4(point); }
         public Vector3 InverseTransformVector(Vector3 vector) { Refresh(); return _toLocal.MultiplyVector(vector); }
+
+        /// <summary>The world-aligned box around a box of this object's space.</summary>
+        internal Bounds WorldBox(Vector3 center, Vector3 extents)
+        {
+            Vector3 x = TransformVector(new Vector3(extents.x, 0, 0)), y = TransformVector(new Vector3(0, extents.y, 0)),
+                z = TransformVector(new Vector3(0, 0, extents.z));
+            return new Bounds(TransformPoint(center), new Vector3(MathF.Abs(x.x) + MathF.Abs(y.x) + MathF.Abs(z.x),
+                MathF.Abs(x.y) + MathF.Abs(y.y) + MathF.Abs(z.y), MathF.Abs(x.z) + MathF.Abs(y.z) + MathF.Abs(z.z)) * 2f);
+        }
 
         public bool IsChildOf(Transform parent)
         {

@@ -36,17 +36,7 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
 
-        public override Bounds bounds
-        {
-            get
-            {
-                Vector3 half = size * .5f, x = transform.TransformVector(new Vector3(half.x, 0, 0)),
-                    y = transform.TransformVector(new Vector3(0, half.y, 0)), z = transform.TransformVector(new Vector3(0, 0, half.z));
-                return new Bounds(transform.TransformPoint(center), new Vector3(
-                    MathF.Abs(x.x) + MathF.Abs(y.x) + MathF.Abs(z.x), MathF.Abs(x.y) + MathF.Abs(y.y) + MathF.Abs(z.y),
-                    MathF.Abs(x.z) + MathF.Abs(y.z) + MathF.Abs(z.z)) * 2f);
-            }
-        }
+        public override Bounds bounds => transform.WorldBox(center, size * .5f);
 
         internal override bool Raycast(Vector3 origin, Vector3 direction, out float distance, out Vector3 normal)
         {

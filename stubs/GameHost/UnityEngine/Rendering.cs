@@ -172,20 +172,7 @@ namespace UnityEngine
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
         private protected abstract Mesh Drawn { get; }
         /// <summary>The world box around the drawn mesh.</summary>
-        public Bounds bounds
-        {
-            get
-            {
-                var mesh = Drawn;
-                if (mesh == null) return new Bounds(transform.position, Vector3.zero);
-                Bounds local = mesh.bounds;
-                Vector3 x = transform.TransformVector(new Vector3(local.extents.x, 0, 0)),
-                    y = transform.TransformVector(new Vector3(0, local.extents.y, 0)), z = transform.TransformVector(new Vector3(0, 0, local.extents.z));
-                return new Bounds(transform.TransformPoint(local.center), new Vector3(
-                    MathF.Abs(x.x) + MathF.Abs(y.x) + MathF.Abs(z.x), MathF.Abs(x.y) + MathF.Abs(y.y) + MathF.Abs(z.y),
-                    MathF.Abs(x.z) + MathF.Abs(y.z) + MathF.Abs(z.z)) * 2f);
-            }
-        }
+        public Bounds bounds => Drawn == null ? new Bounds(transform.position, Vector3.zero) : transform.WorldBox(Drawn.bounds.center, Drawn.bounds.extents);
     }
 
     public sealed class MeshFilter : Component
