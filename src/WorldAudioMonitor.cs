@@ -27,7 +27,7 @@ internal sealed class WorldAudioMonitor : IDisposable
 
     internal string Status => _complete
         ? $"watching {_players.Count} pooled players; started playbacks={_started}"
-        : $"pooled player discovery incomplete (over {MaximumPlayers} or pending); started playbacks={_started}";
+        : $"pooled players not found yet or over {MaximumPlayers}; started playbacks={_started}";
 
     /// <summary>
     /// A playback starts when a player takes a new ID or its source goes from silent to playing.
