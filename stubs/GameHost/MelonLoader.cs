@@ -70,24 +70,22 @@ namespace MelonLoader
             return category;
         }
 
-        /// <summary>The saved value of an entry, read from the file once per run.</summary>
-        internal static object Stored(string category, string entry)
-        {
-            s_file ??= File.Exists(FilePath) ? Toml.ToModel(File.ReadAllText(FilePath)) : new TomlTable();
-            return s_file.TryGetValue(category, out var table) && table is TomlTable t && t.TryGetValue(entry, out var value) ? value : null;
-        }
+        /// <summary>The file as it was read once per run, with what was saved since.</summary>
+        private static TomlTable Saved => s_file ??= File.Exists(FilePath) ? Toml.ToModel(File.ReadAllText(FilePath)) : new TomlTable();
+
+        internal static object Stored(string category, string entry) =>
+            Saved.TryGetValue(category, out var table) && table is TomlTable t && t.TryGetValue(entry, out var value) ? value : null;
 
         internal static void Save()
         {
-            Stored("", "");
             foreach (var category in Categories.Values)
             {
                 var table = new TomlTable();
                 foreach (var entry in category.Entries) table[entry.Identifier] = entry.Boxed;
-                s_file[category.Identifier] = table;
+                Saved[category.Identifier] = table;
             }
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-            File.WriteAllText(FilePath, Toml.FromModel(s_file));
+            File.WriteAllText(FilePath, Toml.FromModel(Saved));
         }
 
         internal static void Reset(string gameDirectory)
