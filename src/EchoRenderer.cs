@@ -686,7 +686,7 @@ internal sealed class EchoRenderer : IDisposable
                     // fade does not jump back. A dot that has not yet appeared takes the earliest
                     // arrival among the pulses that reached it.
                     presented.Birth = presented.Birth <= now
-                        ? Math.Min(birth, now)
+                        ? Math.Min(presented.Birth, now)
                         : Math.Min(presented.Birth, birth);
                     // The lifetime is stretched so that the old end time is never cut short by the
                     // merge.

@@ -238,7 +238,7 @@ internal sealed class MicrophoneInput : IDisposable
             }
             if (_clip == null || !_clip || !Microphone.IsRecording(_device))
             {
-                _ownsRecording = false; ReleaseMicrophone();
+                ReleaseMicrophone();
                 Status = "Microphone stopped; retrying"; _nextAttempt = now + 2f; return 0f;
             }
             int pos = Microphone.GetPosition(_device);

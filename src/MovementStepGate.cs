@@ -47,15 +47,13 @@ internal sealed class MovementStepGate
             return false;
         }
 
-        // A slow glide is not a footstep; this filters tracking jitter
-        // without hiding ordinary walking.
+        // Movement under 15 mm from the anchor is not accumulated, and the anchor stays, so
+        // tracking jitter is filtered without hiding ordinary walking at any sampling rate.
+        if (distance < 0.015f) return false;
         _x = x;
         _y = y;
         _z = z;
         _time = now;
-        // Movements under 15 mm per sample are not accumulated, although the position still
-        // advances.
-        if (distance < 0.015f) return false;
         _distance += distance;
         if (_distance < 0.55f || now - _lastStep < 0.18f)
             return false;

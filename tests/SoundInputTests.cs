@@ -82,6 +82,10 @@ public class SoundInputTests
         Assert.False(motion.Tick(.3f, 5f, 1f, 0f, 3.2f));
         Assert.False(motion.Tick(.35f, 5.2f, 1f, 0f, 3.2f));
         Assert.False(steps.Tick(.4f, 10f, 1f, 0f));
+        // Walking at 1.4 m/s sampled at 240 Hz moves under 15 mm a sample, yet steps still fire.
+        steps = new MovementStepGate();
+        for (int i = 0; i <= 240; i++) stepped += steps.Tick(i / 240f, i * 1.4f / 240f, 1f, 0f) ? 1 : 0;
+        Assert.Equal(3, stepped);
     }
 
     private static (WorldSoundInput Input, AudioSource Source, List<EchoEvent> Heard) WorldSound(Settings settings)
