@@ -38,7 +38,7 @@ internal sealed class BulletTrails : IDisposable
         // body are ignored.
         bool blockingObject = Vector3.Distance(head.position, start) < 2f;
         // Layer 2 is left out of the mask and triggers are ignored.
-        int count = Physics.RaycastNonAlloc(start, direction, _hits, distance, ~(1 << 2), QueryTriggerInteraction.Ignore);
+        int count = Physics.RaycastNonAlloc(start, direction, _hits, distance, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
         bool hit = false;
         for (int i = 0; i < count; i++)
         {

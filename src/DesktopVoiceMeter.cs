@@ -193,12 +193,12 @@ internal sealed class DesktopVoiceMeter : System.IDisposable
             {
                 Camera camera = rigCameras[i];
                 if (camera != null && VoiceMeterPlacement.Headset(camera.isActiveAndEnabled,
-                    camera.stereoEnabled, XRSettings.enabled, (uint)camera.stereoTargetEye != 0))
+                    camera.stereoEnabled, XRSettings.enabled, camera.stereoTargetEye != StereoTargetEyeMask.None))
                     return camera;
             }
         Camera main = Camera.main;
         return main != null && VoiceMeterPlacement.Headset(main.isActiveAndEnabled,
-            main.stereoEnabled, XRSettings.enabled, (uint)main.stereoTargetEye != 0) ? main : null;
+            main.stereoEnabled, XRSettings.enabled, main.stereoTargetEye != StereoTargetEyeMask.None) ? main : null;
     }
 
     private void Build()

@@ -28,7 +28,7 @@ internal sealed class EchoRenderer : IDisposable
     private const float AutomaticDotSpacing = 0.09f;
     private const int ColliderCacheLimit = 512;
     private const int DefaultDotRenderQueue = 3001;
-    private const int BlackoutDotRenderQueue = 4999;
+    private const int BlackoutDotRenderQueue = BlackoutView.EchoQueue;
 
     private readonly Settings _settings;
     private readonly Action<string> _warning;
@@ -552,9 +552,9 @@ internal sealed class EchoRenderer : IDisposable
         out RaycastHit selected, float scanTime = float.NaN)
     {
         selected = default;
-        // The layer mask -5 is all bits except bit 2. Trigger colliders are ignored.
+        // Every layer but Ignore Raycast (layer 2) is hit. Trigger colliders are ignored.
         int hitCount = Physics.RaycastNonAlloc(origin, direction, _hits,
-            range, -5, QueryTriggerInteraction.Ignore);
+            range, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
         // If no hit is found, there is nothing to return. If the hit count fills the buffer of 32,
         // the results may be cut off, so the nearest hit cannot be trusted and the ray is
         // discarded.

@@ -386,7 +386,7 @@ internal sealed class LocomotionInput(Settings settings)
     {
         contact = origin;
         surface = null;
-        int hits = Physics.RaycastNonAlloc(origin, Vector3.down, _groundHits, length, ~Physics.IgnoreRaycastLayer, QueryTriggerInteraction.Ignore);
+        int hits = Physics.RaycastNonAlloc(origin, Vector3.down, _groundHits, length, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
         float nearest = float.PositiveInfinity;
         for (int i = 0; i < hits; i++)
         {
@@ -469,7 +469,7 @@ internal sealed class MarkerBatch : IDisposable
         _material = new Material(shader) { hideFlags = HideFlags.HideAndDontSave, renderQueue = 5000 };
         // Depth testing is off unless the batch was built with depthTest, so markers draw through
         // walls. Depth writes are off and culling is disabled.
-        _material.SetInt("_ZTest", _depthTest ? (int)CompareFunction.LessEqual : (int)CompareFunction.Always); _material.SetInt("_ZWrite", 0); _material.SetInt("_Cull", 0);
+        _material.SetInt("_ZTest", _depthTest ? (int)CompareFunction.LessEqual : (int)CompareFunction.Always); _material.SetInt("_ZWrite", 0); _material.SetInt("_Cull", (int)CullMode.Off);
         _material.SetInt("_SrcBlend", (int)BlendMode.SrcAlpha); _material.SetInt("_DstBlend", (int)BlendMode.OneMinusSrcAlpha);
         _material.SetColor("_Color", Color.white);
         _mesh = new Mesh { name = "Echolocation.LocatorBatch", hideFlags = HideFlags.HideAndDontSave };

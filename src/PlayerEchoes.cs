@@ -10,6 +10,7 @@ using Il2CppSLZ.Marrow.Pool;
 using Il2CppSLZ.Marrow.Warehouse;
 using MelonLoader;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 namespace Echolocation
 {
@@ -209,7 +210,7 @@ namespace Echolocation
             float max = foot != null ? 0.55f : 1.2f;
             // Layer 2 is Unity's built-in Ignore Raycast layer; triggers are ignored so only solid
             // ground can take a footprint.
-            int count = Physics.RaycastNonAlloc(start, Vector3.down, _groundHits, max, ~(1 << 2), QueryTriggerInteraction.Ignore);
+            int count = Physics.RaycastNonAlloc(start, Vector3.down, _groundHits, max, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             // A full buffer may have dropped the real closest hit, so no footprint is placed
             // rather than trusting a partial list.
             if (count >= _groundHits.Length) return false;
@@ -436,9 +437,7 @@ namespace Echolocation
                 { UnityEngine.Object.Destroy(material); continue; }
                 if (material.HasProperty("_Color")) material.SetColor("_Color", Color.white);
                 if (material.HasProperty("_MainTex")) material.SetTexture("_MainTex", Texture2D.whiteTexture);
-                // ZTest 8 is Always, Cull 0 is Off, and blend 5/10 is SrcAlpha/OneMinusSrcAlpha in
-                // Unity's enums.
-                Set(material, "_ZTest", 8); Set(material, "_ZWrite", 0); Set(material, "_Cull", 0); Set(material, "_SrcBlend", 5); Set(material, "_DstBlend", 10);
+                Set(material, "_ZTest", (int)CompareFunction.Always); Set(material, "_ZWrite", 0); Set(material, "_Cull", (int)CullMode.Off); Set(material, "_SrcBlend", (int)BlendMode.SrcAlpha); Set(material, "_DstBlend", (int)BlendMode.OneMinusSrcAlpha);
                 _material = material; _block = new MaterialPropertyBlock(); return;
             }
             // Warns only on the first and sixth failure to avoid repeating the message.

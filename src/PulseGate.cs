@@ -31,7 +31,7 @@ internal sealed class PulseShortcutInput
         // A mode change, lost input or backwards clock resets state and requires re-arming.
         if (!available || !float.IsFinite(now) || mode != _mode || now < _lastTime) { Reset(); _mode = mode; if (!available || !float.IsFinite(now)) return false; }
         _lastTime = now;
-        bool doubleTapMode = mode == default(PulseShortcut) || mode == PulseShortcut.DoubleRightGrip;
+        bool doubleTapMode = mode == PulseShortcut.DoubleTapX || mode == PulseShortcut.DoubleRightGrip;
         bool rightXPressed = mode == PulseShortcut.DoubleRightGrip ? rightGrip : x;
         bool chord = x && y && leftTrigger && rightTrigger;
         if (!_armed)

@@ -20,7 +20,7 @@ internal sealed class RadarScanner : IDisposable
     /// </summary>
     private readonly RaycastHit[] _floorHits = new RaycastHit[576];
     private readonly Il2CppStructArray<RaycastHit> _hits = new(16);
-    private readonly int[] _counts = new int[3];
+    private readonly int[] _counts = new int[RadarWave.Rings];
     private readonly int[] _offsets = new int[4];
     private readonly bool[] _floorFound = new bool[576];
     private readonly RadarWave _wave = new();
@@ -101,11 +101,11 @@ internal sealed class RadarScanner : IDisposable
             _range = _settings.RadarRange;
             _wave.Advance(elapsed, _range, _settings.RadarDuration);
             _offsets[0] = 0;
-            for (int v = 0; v < 3; v++)
+            for (int ring = 0; ring < RadarWave.Rings; ring++)
             {
-                _counts[v] = RadarPattern.Samples(_wave.Radius(v, _range),
+                _counts[ring] = RadarPattern.Samples(_wave.Radius(ring, _range),
                     _settings.RadarSpacing, _settings.PerformanceLevel);
-                _offsets[v + 1] = _offsets[v] + _counts[v];
+                _offsets[ring + 1] = _offsets[ring] + _counts[ring];
             }
             _origin = eye; _started = now;
         }

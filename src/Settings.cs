@@ -115,7 +115,7 @@ internal sealed class Settings {
     /// </summary>
     public PulseShortcut ActiveShortcut => Mode switch { ScanMode.LiDAR => PulseShortcut.DoubleRightGrip, ScanMode.Sonar or ScanMode.Radar => PulseShortcut.Disabled, _ => Shortcut };
 
-    public bool ShortcutActive => Mode == ScanMode.LiDAR || ((int)Mode == 0 && DoubleClapEnabled);
+    public bool ShortcutActive => Mode == ScanMode.LiDAR || (Mode == ScanMode.EchoLocation && DoubleClapEnabled);
 
     public float LidarLifetime {
         get => Bound(_lidarLifetime.Value, 10f, 2f, 30f);

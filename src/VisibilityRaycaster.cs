@@ -24,7 +24,7 @@ internal sealed class VisibilityRaycaster
         if (!float.IsFinite(distance) || distance < .01f) return false;
         // The ray reaches a little past the point so the target's own surface there is hit. Layer
         // 2 and triggers are ignored, as for the other scan rays.
-        int count = Physics.RaycastNonAlloc(origin, offset / distance, _hits, distance + .05f, ~(1 << 2),
+        int count = Physics.RaycastNonAlloc(origin, offset / distance, _hits, distance + .05f, Physics.DefaultRaycastLayers,
             QueryTriggerInteraction.Ignore);
         // A full buffer may have dropped the nearest hit, so it counts as not seen.
         if (count >= _hits.Length) return false;
