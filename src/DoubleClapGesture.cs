@@ -38,14 +38,14 @@ internal sealed class DoubleClapGesture
         float distance = Vector3.Distance(left, right);
         if (!float.IsFinite(distance)) { Reset(); return false; }
         // The range is clamped to 0.15..0.45; a non-finite value falls back to 0.30.
-        contactDistance = float.IsFinite(contactDistance) ? System.Math.Clamp(contactDistance, 0.15f, 0.45f) : MaximumSampleGap;
+        contactDistance = float.IsFinite(contactDistance) ? System.Math.Clamp(contactDistance, 0.15f, 0.45f) : 0.30f;
         // Hands must separate by 0.10 beyond the contact range to re-arm, so jitter at the
         // threshold does not count as repeated claps.
         float clearDistance = contactDistance + 0.10f;
         float sampleGap = now - _lastTime;
         // Hands jumping further than the allowed movement, such as after a teleport, restart
         // tracking instead of counting as a clap.
-        float staleMovement = System.Math.Max(PulseCooldown, sampleGap * 14f);
+        float staleMovement = System.Math.Max(0.60f, sampleGap * 14f);
         if (!_initialized || contactDistance != _lastContactDistance || sampleGap <= 0f || sampleGap > MaximumSampleGap ||
             Vector3.Distance(left, _lastLeft) > staleMovement || Vector3.Distance(right, _lastRight) > staleMovement)
         {

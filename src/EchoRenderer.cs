@@ -211,7 +211,7 @@ internal sealed class EchoRenderer : IDisposable
         // Other sounds scale from 55% of the configured rays at zero strength up to 100% at full
         // strength, with a minimum of 16.
         int desiredRays = clap
-            ? System.Math.Clamp(rayCount * 2, AutomaticRaysPerFrame, 16384)
+            ? System.Math.Clamp(rayCount * 2, 256, 16384)
             : Mathf.Max(16, Mathf.RoundToInt(rayCount * Mathf.Lerp(0.55f, 1f, relativeClarity)));
         if (automatic) desiredRays = Math.Min(desiredRays, _settings.AutomaticRayLimit);
         // This is the number of bits for ReverseLowBits. For example, 300 rays need 9 bits,
@@ -524,7 +524,7 @@ internal sealed class EchoRenderer : IDisposable
         int ring = sample / count;
         float spread = ring == 0
             ? 0f
-            : AutomaticLifetime * Mathf.Sqrt(ring * 0.618034f % 1f);
+            : 0.85f * Mathf.Sqrt(ring * 0.618034f % 1f);
         float diskAngle = ring * GoldenAngle + pulse.Phase;
         float radialX = spread * Mathf.Cos(diskAngle);
         float radialZ = spread * Mathf.Sin(diskAngle);

@@ -110,7 +110,7 @@ internal sealed class RemoteWalkDetector
         double traveled = Math.Sqrt((sdx * sdx) + (sdz * sdz));
         // The first step needs only 35% of a stride, clamped to 0.1–0.18; e.g. stride 0.7 gives
         // 0.18, later steps need the full 0.7.
-        float required = _walking ? stride : Math.Clamp(stride * 0.35f, 0.1f, MinimumStepInterval);
+        float required = _walking ? stride : Math.Clamp(stride * 0.35f, 0.1f, 0.18f);
         if (traveled < required || now - _lastStep < MinimumStepInterval)
             return false;
 

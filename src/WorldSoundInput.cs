@@ -368,7 +368,7 @@ internal sealed class WorldSoundInput : IDisposable
             bool loud = level >= threshold;
             // Strength ranges from .3 at the threshold up to 1 at five times the threshold. With a
             // threshold of .02, a level of .06 gives .3 + .7 × .6 = .72.
-            float strength = Mathf.Lerp(StartedRetryLifetime, 1,
+            float strength = Mathf.Lerp(.3f, 1,
                 Mathf.Clamp01(level / (threshold * 5)));
             EchoEvent sound = new(origin, strength, EchoKind.World,
                 state.HasPlayback ? state.PlaybackTime : now, -1, source);
@@ -470,7 +470,7 @@ internal sealed class WorldSoundInput : IDisposable
             {
                 return;
             }
-            strength = Mathf.Lerp(StartedRetryLifetime, 1, Mathf.Clamp01(level / (threshold * 5)));
+            strength = Mathf.Lerp(.3f, 1, Mathf.Clamp01(level / (threshold * 5)));
         }
         emit(new EchoEvent(origin, strength, EchoKind.World,
             echo.Time, -1, source, sample, surface));
