@@ -29,7 +29,7 @@ internal sealed class BlackoutView : IDisposable
     private readonly Camera?[] _desktopCameras = new Camera?[64];
     private readonly bool[] _knownDesktopCameras = new bool[64];
     private readonly Camera?[] _overlayCameras = new Camera?[16];
-    private Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Camera>? _cameraBuffer;
+    private Il2CppReferenceArray<Camera>? _cameraBuffer;
     private int _desktopCount, _overlayCount, _lastCameraCount = -1;
     private float _nextCameraRefresh;
     private bool _cameraWarning;
@@ -84,9 +84,9 @@ internal sealed class BlackoutView : IDisposable
             // cameras skip this check.
             if (!_knownDesktopCameras[i] && !IsDisplayCamera(camera)) continue;
             bool drawn = false;
-            for (int rig_i = 0; rigCameras != null && rig_i < rigCameras.Length; rig_i++)
+            for (int rigIndex = 0; rigCameras != null && rigIndex < rigCameras.Length; rigIndex++)
             {
-                if (rigCameras[rig_i] == camera) { drawn = true; break; }
+                if (rigCameras[rigIndex] == camera) { drawn = true; break; }
             }
             if (!drawn)
                 DrawCamera(camera);

@@ -36,7 +36,7 @@ internal sealed class BulletTrails : IDisposable
         float distance = _settings.TracerRange;
         // Within 2 m of the head the gun is near the shooter, so hits on the local player's own
         // body are ignored.
-        bool blockingObject = Vector3.Distance(head.position, start) < 2f;
+        bool nearShooter = Vector3.Distance(head.position, start) < 2f;
         // Layer 2 is left out of the mask and triggers are ignored.
         int count = Physics.RaycastNonAlloc(start, direction, _hits, distance, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
         bool hit = false;
@@ -46,9 +46,9 @@ internal sealed class BulletTrails : IDisposable
             if (candidate.collider == null || candidate.distance <= .01f || candidate.distance >= distance) continue;
             var candidateTransform = candidate.collider.transform;
             if (candidateTransform == gun.transform || candidateTransform.IsChildOf(gun.transform)) continue;
-            if (blockingObject && localRoot != null && (candidateTransform == localRoot || candidateTransform.IsChildOf(localRoot))) continue;
-            // Results are not sorted, so the closest valid hit wins only if every later candidate
-            // is nearer; the last accepted candidate sets the distance.
+            if (nearShooter && localRoot != null && (candidateTransform == localRoot || candidateTransform.IsChildOf(localRoot))) continue;
+            // Results are not sorted; each accepted candidate is nearer than the last, so the
+            // nearest valid hit sets the distance.
             distance = candidate.distance; hit = true;
         }
         // A full buffer may have dropped nearer hits, so the shot is discarded instead of recorded
@@ -86,13 +86,13 @@ internal sealed class BulletTrails : IDisposable
             _batch.TaperedLine(bullet, tail, fade * .08f, fade, new Color(.3f, .65f, 1f, style.Alpha * .08f), new Color(.9f, .98f, 1f, style.Alpha), origin);
             // Once a hitting tracer has fully arrived, the impact fade replaces its own alpha for
             // the spark.
-            float spark = shot.Hit && style.TailStart >= 1 ? style.Item4 : style.Alpha;
+            float spark = shot.Hit && style.TailStart >= 1 ? style.Impact : style.Alpha;
             if (spark > .02f) { _batch.Line(tail - right * fade * 2, tail + right * fade * 2, fade * .45f, new Color(1f, .97f, .8f, spark * .8f), origin);
                 _batch.Line(tail - up * fade * 2, tail + up * fade * 2, fade * .45f, new Color(1f, .97f, .8f, spark * .8f), origin); }
-            if (shot.Hit && style.Item4 > .02f)
+            if (shot.Hit && style.Impact > .02f)
             {
-                float width = fade * (2 + (1 - style.Item4) * 5);
-                _batch.Ring(safeEnd, right * width, up * width, fade * .4f, new Color(1, .65f, .2f, style.Item4 * .5f), origin);
+                float width = fade * (2 + (1 - style.Impact) * 5);
+                _batch.Ring(safeEnd, right * width, up * width, fade * .4f, new Color(1, .65f, .2f, style.Impact * .5f), origin);
             }
         }
         _batch.Flush();

@@ -53,9 +53,8 @@ internal sealed class DoubleClapGesture
             return false;
         }
 
-        // Despite the name, this is true when the previous sample was apart; together with
-        // isContact it marks the closing edge.
-        bool wasContact = _lastDistance > contactDistance;
+        // The previous sample apart and this one in contact mark the closing edge.
+        bool wasApart = _lastDistance > contactDistance;
         bool isContact = distance <= contactDistance;
         _lastTime = now;
         _lastLeft = left;
@@ -74,7 +73,7 @@ internal sealed class DoubleClapGesture
         // Re-arm after separation. Once a player has separated anywhere inside the visible
         // window, any later close contact counts as a deliberate new clap.
         if (distance >= clearDistance) _armed = true;
-        if (!_armed || !(wasContact && isContact)) return false;
+        if (!_armed || !(wasApart && isContact)) return false;
         _armed = false;
 
         if (!_hasFirstClap)

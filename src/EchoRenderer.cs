@@ -12,7 +12,7 @@ internal sealed class EchoRenderer : IDisposable
         "Sprites/Default", "Legacy Shaders/Particles/Alpha Blended", "Hidden/Internal-Colored"
     };
     internal ImpactSurfaceGlow ImpactDots { get; set; }
-    private readonly RadarScanner _continuous;
+    private readonly RadarScanner _radar;
     private Transform _radarRoot;
     private const int QueueLimit = 4;
     private const int HardDotLimit = 65536;
@@ -101,7 +101,7 @@ internal sealed class EchoRenderer : IDisposable
         _warning = warning;
         _blackout = new BlackoutView(warning);
         _players = new PlayerEchoes(settings, warning, coverage);
-        _continuous = new RadarScanner(
+        _radar = new RadarScanner(
             settings,
             collider => GetColliderFlags(collider, _radarRoot).Local,
             AddRadarReturn, null,
@@ -134,7 +134,7 @@ internal sealed class EchoRenderer : IDisposable
 
     internal void RestartRadar()
     {
-        _continuous.Reset();
+        _radar.Reset();
         _players.Reset();
     }
 
@@ -284,13 +284,13 @@ internal sealed class EchoRenderer : IDisposable
         {
             _radarRoot = rigRoot;
             long rayStart = System.Diagnostics.Stopwatch.GetTimestamp();
-            _continuous.Tick(now, head, rigRoot);
+            _radar.Tick(now, head, rigRoot);
             _peakRaysMs = Math.Max(_peakRaysMs, ElapsedMs(rayStart));
             long dotStart = System.Diagnostics.Stopwatch.GetTimestamp();
             Draw(now, head);
             _peakDotsMs = Math.Max(_peakDotsMs, ElapsedMs(dotStart));
             long playerStart = System.Diagnostics.Stopwatch.GetTimestamp();
-            _players.Tick(now, head, rigRoot, _continuous);
+            _players.Tick(now, head, rigRoot, _radar);
             _peakPlayersMs = Math.Max(_peakPlayersMs, ElapsedMs(playerStart));
             return;
         }
@@ -306,9 +306,9 @@ internal sealed class EchoRenderer : IDisposable
         int rayBudget = PulseWorkBudget.RayLimit(
             _settings.PerformanceLevel, _settings.RaysPerFrame,
             UnityEngine.Time.unscaledDeltaTime);
-        long rayStart2 = System.Diagnostics.Stopwatch.GetTimestamp();
+        long pulseRayStart = System.Diagnostics.Stopwatch.GetTimestamp();
         // The ray loop stops at whichever comes first: the ray budget or this wall-clock deadline.
-        long deadline = rayStart2 + (long)(System.Diagnostics.Stopwatch.Frequency
+        long deadline = pulseRayStart + (long)(System.Diagnostics.Stopwatch.Frequency
             * PulseWorkBudget.Milliseconds(_settings.PerformanceLevel) / 1000d);
         int automaticBudget = Math.Min(rayBudget, _settings.AutomaticFrameBudget);
         while (rayBudget-- > 0 && _pulseCount > 0)
@@ -342,14 +342,14 @@ internal sealed class EchoRenderer : IDisposable
             else ++_pulseCursor;
         }
 
-        _peakRaysMs = Math.Max(_peakRaysMs, ElapsedMs(rayStart2));
-        long dotStart2 = System.Diagnostics.Stopwatch.GetTimestamp();
+        _peakRaysMs = Math.Max(_peakRaysMs, ElapsedMs(pulseRayStart));
+        long pulseDotStart = System.Diagnostics.Stopwatch.GetTimestamp();
         Draw(now, head);
-        _peakDotsMs = Math.Max(_peakDotsMs, ElapsedMs(dotStart2));
-        long playerStart2 = System.Diagnostics.Stopwatch.GetTimestamp();
+        _peakDotsMs = Math.Max(_peakDotsMs, ElapsedMs(pulseDotStart));
+        long pulsePlayerStart = System.Diagnostics.Stopwatch.GetTimestamp();
         try { _players.Tick(now, head, rigRoot, null); }
         catch (Exception ex) { _warning("Player visibility: " + ex.Message); }
-        _peakPlayersMs = Math.Max(_peakPlayersMs, ElapsedMs(playerStart2));
+        _peakPlayersMs = Math.Max(_peakPlayersMs, ElapsedMs(pulsePlayerStart));
     }
 
     private static double ElapsedMs(long start)
@@ -363,7 +363,7 @@ internal sealed class EchoRenderer : IDisposable
         _peakRaysMs = _peakDotsMs = _peakPlayersMs = 0;
         _nextSurroundings = 0f;
         _coverage.Reset();
-        _continuous.Reset();
+        _radar.Reset();
         _lidarFrame.Reset();
         _blackout.Reset();
         _players.Reset();
@@ -387,7 +387,7 @@ internal sealed class EchoRenderer : IDisposable
         _disposed = true;
         _blackout.Dispose();
         _players.Dispose();
-        _continuous.Dispose();
+        _radar.Dispose();
         _pulseCount = 0;
         _dotCount = 0;
         _surfaceCells.Clear();
@@ -453,23 +453,22 @@ internal sealed class EchoRenderer : IDisposable
         } while (rank >= pulse.Total);
         float z = (rank + 0.5f) / pulse.Total;
         float angle = rank * GoldenAngle + pulse.Phase;
-        Vector3 direction2;
+        Vector3 sampleDirection;
         if (pulse.Clap)
         {
-            int clapRank = rank;
-            float y = 1f - 2f * ((clapRank + 0.5f) / pulse.Total);
+            float y = 1f - 2f * ((rank + 0.5f) / pulse.Total);
             float radius = Mathf.Sqrt(Mathf.Max(0f, 1f - y * y));
-            float clapAngle = clapRank * GoldenAngle + pulse.Phase;
-            direction2 = new Vector3(radius * Mathf.Cos(clapAngle), y, radius * Mathf.Sin(clapAngle));
+            float clapAngle = rank * GoldenAngle + pulse.Phase;
+            sampleDirection = new Vector3(radius * Mathf.Cos(clapAngle), y, radius * Mathf.Sin(clapAngle));
         }
         else if (sample % 3 == 0)
         {
             // One third of the ordinary queue samples a cone ahead of the
             // listener's head.
-            float z2 = Mathf.Lerp(1f, 0.25f, z);
-            float horizontal = Mathf.Sqrt(Mathf.Max(0f, 1f - z2 * z2));
-            direction2 = pulse.Rotation * new Vector3(
-                horizontal * Mathf.Cos(angle), horizontal * Mathf.Sin(angle), z2);
+            float coneZ = Mathf.Lerp(1f, 0.25f, z);
+            float horizontal = Mathf.Sqrt(Mathf.Max(0f, 1f - coneZ * coneZ));
+            sampleDirection = pulse.Rotation * new Vector3(
+                horizontal * Mathf.Cos(angle), horizontal * Mathf.Sin(angle), coneZ);
         }
         else
         {
@@ -477,12 +476,12 @@ internal sealed class EchoRenderer : IDisposable
             // wave, but differs between waves, avoiding a fixed visual wedge.
             float y = 1f - 2f * z;
             float radius = Mathf.Sqrt(Mathf.Max(0f, 1f - y * y));
-            direction2 = new Vector3(radius * Mathf.Cos(angle), y, radius * Mathf.Sin(angle));
+            sampleDirection = new Vector3(radius * Mathf.Cos(angle), y, radius * Mathf.Sin(angle));
         }
 
         // The emitter's own colliders are ignored here, so the sound source does not block its own
         // lattice rays.
-        if (FindReturn(pulse.Origin, direction2, pulse.Range, rigRoot, pulse.SurfaceEmission,
+        if (FindReturn(pulse.Origin, sampleDirection, pulse.Range, rigRoot, pulse.SurfaceEmission,
                 out RaycastHit selected))
             AddReturn(ref pulse, selected, selected.distance, now);
     }
@@ -637,7 +636,7 @@ internal sealed class EchoRenderer : IDisposable
         if (pulse.Clap) life = Mathf.Max(2.5f, life);
         if (pulse.Automatic) life = Math.Min(life, _settings.AutomaticLifetime);
         if (pulse.Lidar && _settings.Mode == ScanMode.Radar)
-            life = _continuous.SurfaceLifetime(radarKind == RadarTargetKind.Scenery);
+            life = _radar.SurfaceLifetime(radarKind == RadarTargetKind.Scenery);
         if (pulse.Kind == EchoKind.Ambient)
         {
             birth = now;
@@ -880,7 +879,7 @@ internal sealed class EchoRenderer : IDisposable
             float strength = dot.Strength * fade * fade * Math.Clamp((now - dot.FadeInStart) / 0.025f, 0f, 1f);
             if (radarMode)
                 strength = dot.Strength * dot.RadarFade.Envelope(now)
-                    * _continuous.SurfaceOpacity(dot.Position,
+                    * _radar.SurfaceOpacity(dot.Position,
                         dot.RadarKind == RadarTargetKind.Scenery);
             // Nearly invisible dots are left out of the mesh.
             if (strength < 0.006f) continue;
@@ -949,10 +948,10 @@ internal sealed class EchoRenderer : IDisposable
         // If no dot is visible, nothing is uploaded or drawn. The mesh then keeps its last
         // contents, but it is not drawn this frame.
         if (count == 0) return;
-        int triangleCount = count * IndicesPerDot;
+        int indexCount = count * IndicesPerDot;
         int vertexCount = count * verticesPerDot;
         _upload.Upload(_mesh, _vertices, _colors, _uvs, _indices,
-            vertexCount, triangleCount, false);
+            vertexCount, indexCount, false);
         // The bounds are padded by four dot sizes, so the quads at the edges are not culled.
         _mesh.bounds = new Bounds(new Vector3((minX + maxX) * 0.5f,
             (minY + maxY) * 0.5f,

@@ -151,18 +151,18 @@ internal sealed class ImpactSurfaceGlow : IDisposable
         // This guards Pop. The pool starts with 8 entries and the limit is at most 8, so it only
         // matters if the counts ever drift apart.
         if (_pool.Count == 0) Release(0);
-        var r = _pool.Pop();
-        r.Surface = surface;
-        r.SurfaceId = surface.GetInstanceID();
+        var patch = _pool.Pop();
+        patch.Surface = surface;
+        patch.SurfaceId = surface.GetInstanceID();
         // The centre and normal are stored in the surface's local space, so the glow follows a
         // moving object. Tick converts them back to world space every frame.
-        r.Center = surface.transform.InverseTransformPoint(point);
-        r.Normal = surface.transform.InverseTransformDirection(normal);
-        r.Scale = surface.transform.lossyScale;
-        r.Radius = _settings.ImpactGlowRadius;
-        r.Lifetime = _settings.ImpactGlowLifetime;
-        r.Birth = now;
-        _patches.Add(r); _nextCapture = now + 0.075f; AcceptedHits++; return true;
+        patch.Center = surface.transform.InverseTransformPoint(point);
+        patch.Normal = surface.transform.InverseTransformDirection(normal);
+        patch.Scale = surface.transform.lossyScale;
+        patch.Radius = _settings.ImpactGlowRadius;
+        patch.Lifetime = _settings.ImpactGlowLifetime;
+        patch.Birth = now;
+        _patches.Add(patch); _nextCapture = now + 0.075f; AcceptedHits++; return true;
     }
 
     public void Tick(float now, Il2CppSLZ.Marrow.RigManager local = null, IReadOnlyList<PlayerTarget> targets = null)

@@ -394,7 +394,7 @@ internal sealed class MenuPage
             // The element is tinted with the dot color the chosen option produces, evaluated as
             // LiDAR at distance 0. This makes the Distance choice show its nearest color.
             var semantic = ScanStyle.Color(ScanMode.LiDAR, Get(), ScanColor.Distance, false, false, 0f);
-            var halo = new Color(semantic.Item1, semantic.Item2, semantic.Item3);
+            var halo = new Color(semantic.r, semantic.g, semantic.b);
             if (picker.ElementColor != halo)
             {
                 picker.ElementColor = halo;
@@ -843,9 +843,9 @@ internal sealed class MenuPage
     /// </summary>
     private void RefreshValues()
     {
-        foreach (var page in _refresh.Values)
+        foreach (var actions in _refresh.Values)
         {
-            foreach (var refresh in page)
+            foreach (var refresh in actions)
             {
                 refresh();
             }

@@ -146,8 +146,8 @@ internal sealed class MicrophoneInput : IDisposable
         {
             // Amplitude reaches 1 at four times the threshold, e.g. threshold 0.05 and level 0.1
             // give 0.5. The 0.01 floor avoids dividing by zero when the threshold is zero.
-            float a = Mathf.Clamp01(Level / Mathf.Max(0.01f, _settings.MicThreshold * 4f));
-            emit(new EchoEvent(head, a, EchoKind.Microphone, now));
+            float amplitude = Mathf.Clamp01(Level / Mathf.Max(0.01f, _settings.MicThreshold * 4f));
+            emit(new EchoEvent(head, amplitude, EchoKind.Microphone, now));
         }
     }
 

@@ -47,12 +47,12 @@ internal sealed class NpcSoundSources
             // answer.
             if (!_discoveryComplete) return null;
             PuppetMaster owner = null;
-            AIBrain component = source.GetComponentInParent<AIBrain>();
+            AIBrain parentBrain = source.GetComponentInParent<AIBrain>();
             PuppetMaster parentOwner = source.GetComponentInParent<PuppetMaster>();
             BehaviourBase behaviour = source.GetComponentInParent<BehaviourBase>();
             // The parent brain, parent PuppetMaster and parent behaviour must all agree; an
             // inactive or different owner rejects the source.
-            if (!MergeOwner(ref owner, component != null ? component.puppetMaster : null) ||
+            if (!MergeOwner(ref owner, parentBrain != null ? parentBrain.puppetMaster : null) ||
                 !MergeOwner(ref owner, parentOwner) ||
                 !MergeOwner(ref owner, behaviour != null ? behaviour.puppetMaster : null)) return null;
 

@@ -82,7 +82,7 @@ namespace Echolocation
             var owner = _targets.FindSoundOwner(echo);
             if (owner != null && owner.Alive) GetState(owner).Reveal.Voice(_settings.Mode, echo.Time, echo.VoiceLevel, _settings.VoiceRevealThreshold, _settings.PlayerRevealLifetime, _settings.VoiceLoudThreshold);
         }
-        internal void Tick(float now, Transform head, Transform localRoot, RadarScanner continuous = null)
+        internal void Tick(float now, Transform head, Transform localRoot, RadarScanner radar = null)
         {
             bool playersEnabled = _settings.PlayerHighlights && (_settings.Mode != ScanMode.Radar || _settings.RadarPlayers);
             bool npcsEnabled = _settings.Mode == ScanMode.Radar && _settings.RadarNpcs;
@@ -105,7 +105,7 @@ namespace Echolocation
             _seen.Clear();
             // Footprint ground rays have their own allowance, equal to the visibility ray budget
             // but counted separately.
-            int rays = _settings.PlayerRayBudget, meshes = _settings.PlayerRayBudget;
+            int rays = _settings.PlayerRayBudget, footprintRays = _settings.PlayerRayBudget;
             float rayInterval = DetectionWorkBudget.VisibilityInterval(_settings.PerformanceLevel, Time.unscaledDeltaTime);
             int count = playersEnabled ? Math.Min(targets.Count, _drawStates.Length) : 0;
             // The start index advances each frame so the shared ray and footprint budgets reach a
@@ -148,15 +148,15 @@ namespace Echolocation
                     bool step = state.Steps.Tick(now, position.x, position.y, position.z);
                     // A footprint needs running, a detected step, the setting on, budget left and
                     // a target that is already revealed.
-                    if (fast && step && _settings.PlayerFootprints && meshes > 0 && state.Reveal.Opacity(_settings.Mode, now) > 0.01f)
+                    if (fast && step && _settings.PlayerFootprints && footprintRays > 0 && state.Reveal.Opacity(_settings.Mode, now) > 0.01f)
                     {
-                        meshes--;
+                        footprintRays--;
                         // Feet alternate only when a footprint was actually placed, so a failed
                         // ground ray retries the same foot.
                         if (TryGround(target, state.Left, out var ground)) { _footprints.Add(now, target, ground.point, ground.normal, target.Root.forward, state.Left); state.Left = !state.Left; }
                     }
                 }
-                if (_settings.Mode == ScanMode.Radar && continuous != null && continuous.Contains(now, chest) && now >= state.NextRay && rays > 0)
+                if (_settings.Mode == ScanMode.Radar && radar != null && radar.Contains(now, chest) && now >= state.NextRay && rays > 0)
                 {
                     // In radar mode a target inside the live scanner gets a line-of-sight ray, and
                     // only a visible target is revealed by it.

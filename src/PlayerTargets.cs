@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Echolocation;
 
-/// <summary>Direct LabFusion adapter. FusionCompatibility resets this before optional binding.</summary>
+/// <summary>Direct LabFusion adapter.</summary>
 internal sealed class PlayerTargets
 {
     private readonly Action<string> _warning;

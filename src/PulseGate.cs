@@ -22,7 +22,7 @@ internal sealed class PulseGate
 internal sealed class PulseShortcutInput
 {
     private PulseShortcut _mode = PulseShortcut.Disabled;
-    private bool _armed, _lastX, _lastChord;
+    private bool _armed, _lastTap, _lastChord;
     private float _firstTap = float.NegativeInfinity, _lastTime = float.NegativeInfinity;
 
     /// <summary>Arms during an empty state; returns true only on a completed gesture edge.</summary>
@@ -32,17 +32,17 @@ internal sealed class PulseShortcutInput
         if (!available || !float.IsFinite(now) || mode != _mode || now < _lastTime) { Reset(); _mode = mode; if (!available || !float.IsFinite(now)) return false; }
         _lastTime = now;
         bool doubleTapMode = mode == PulseShortcut.DoubleTapX || mode == PulseShortcut.DoubleRightGrip;
-        bool rightXPressed = mode == PulseShortcut.DoubleRightGrip ? rightGrip : x;
+        bool tapPressed = mode == PulseShortcut.DoubleRightGrip ? rightGrip : x;
         bool chord = x && y && leftTrigger && rightTrigger;
         if (!_armed)
         {
             // Arming waits until the relevant buttons are released, so a press held across a reset
             // cannot fire.
-            _armed = doubleTapMode ? !rightXPressed : !(x || y || leftTrigger || rightTrigger);
-            _lastX = rightXPressed; _lastChord = chord; return false;
+            _armed = doubleTapMode ? !tapPressed : !(x || y || leftTrigger || rightTrigger);
+            _lastTap = tapPressed; _lastChord = chord; return false;
         }
         bool fire = false;
-        if (doubleTapMode && rightXPressed && !_lastX)
+        if (doubleTapMode && tapPressed && !_lastTap)
         {
             float elapsed = now - _firstTap;
             // Two press edges 0.06 to 0.45 s apart fire; a slower gap starts a new first tap, e.g.
@@ -53,7 +53,7 @@ internal sealed class PulseShortcutInput
         // The chord disarms after firing, so all buttons must be released before it can fire
         // again.
         if (mode == PulseShortcut.BothTriggersPlusXY && chord && !_lastChord) { fire = true; _armed = false; }
-        _lastX = rightXPressed; _lastChord = chord; return fire;
+        _lastTap = tapPressed; _lastChord = chord; return fire;
     }
-    public void Reset() { _armed = _lastX = _lastChord = false; _firstTap = _lastTime = float.NegativeInfinity; }
+    public void Reset() { _armed = _lastTap = _lastChord = false; _firstTap = _lastTime = float.NegativeInfinity; }
 }

@@ -111,7 +111,7 @@ internal sealed class RadarScanner : IDisposable
         }
         int rayLimit = PulseWorkBudget.RayLimit(_settings.PerformanceLevel,
             _settings.RaysPerFrame, Time.unscaledDeltaTime);
-        var ticks = Stopwatch.GetTimestamp() + (long)(
+        var deadline = Stopwatch.GetTimestamp() + (long)(
             Stopwatch.Frequency * PulseWorkBudget.Milliseconds(
                 _settings.PerformanceLevel) / 1000d);
 	        // Target probes run first, taking their share from the same ray budget, and only after
@@ -119,12 +119,12 @@ internal sealed class RadarScanner : IDisposable
 	        if (_drawSegments > 0)
 	            rayLimit -= _targets.Tick(now, eye, _drawOrigin, _drawWave,
 	                _drawRange, Math.Min(rayLimit, _settings.PerformanceLevel == 0 ? 3 :
-	                _settings.PerformanceLevel == 2 ? 7 : 5), ticks);
+	                _settings.PerformanceLevel == 2 ? 7 : 5), deadline);
         // Each sample gets two rays: even indices are floor rays and odd ones are rays in any
         // direction.
         int total = _offsets[3] * 2;
         while (_next < total && rayLimit-- > 0 &&
-               Stopwatch.GetTimestamp() < ticks)
+               Stopwatch.GetTimestamp() < deadline)
         {
             int sample = _next / 2;
             int ring = sample < _offsets[1] ? 0 : sample < _offsets[2] ? 1 : 2;

@@ -57,9 +57,9 @@ internal sealed class RadarWave
         if (Math.Abs(y) - ey > range + HalfBand) return false;
         // Finds the smallest and largest horizontal distance of the box from the origin, using the
         // absolute values of its centre.
-        float min = Math.Max(0f, Math.Abs(x) - ex), xMax = Math.Abs(x) + ex;
+        float xMin = Math.Max(0f, Math.Abs(x) - ex), xMax = Math.Abs(x) + ex;
         float zMin = Math.Max(0f, Math.Abs(z) - ez), zMax = Math.Abs(z) + ez;
-        float near = MathF.Sqrt(min * min + zMin * zMin), far = MathF.Sqrt(xMax * xMax + zMax * zMax);
+        float near = MathF.Sqrt(xMin * xMin + zMin * zMin), far = MathF.Sqrt(xMax * xMax + zMax * zMax);
         if (near > range + HalfBand || far < .5f) return false;
         for (int ring = 0; ring < Rings; ring++)
         {

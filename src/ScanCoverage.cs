@@ -10,7 +10,7 @@ namespace Echolocation
 /// </summary>
 internal sealed class ScanCoverage
 {
-    private readonly System.Collections.Generic.Dictionary<(int, int, int), Cell> _cells = new(4096);
+    private readonly System.Collections.Generic.Dictionary<(int X, int Y, int Z), Cell> _cells = new(4096);
     private float _time = float.NegativeInfinity;
     private float _eyeX, _eyeY, _eyeZ, _range;
 
@@ -25,15 +25,15 @@ internal sealed class ScanCoverage
     public void Add(float x, float y, float z) {
         // Non-finite or out-of-range points are dropped so they can never create a cell.
         if (!Finite(x, y, z) || Squared(x - _eyeX, y - _eyeY, z - _eyeZ) > _range * _range) return;
-        var k = Key(x, y, z);
-        if (_cells.TryGetValue(k, out var c)) {
-            c.MinX = Math.Min(c.MinX, x); c.MaxX = Math.Max(c.MaxX, x);
-            c.MinY = Math.Min(c.MinY, y); c.MaxY = Math.Max(c.MaxY, y);
-            c.MinZ = Math.Min(c.MinZ, z); c.MaxZ = Math.Max(c.MaxZ, z);
+        var key = Key(x, y, z);
+        if (_cells.TryGetValue(key, out var cell)) {
+            cell.MinX = Math.Min(cell.MinX, x); cell.MaxX = Math.Max(cell.MaxX, x);
+            cell.MinY = Math.Min(cell.MinY, y); cell.MaxY = Math.Max(cell.MaxY, y);
+            cell.MinZ = Math.Min(cell.MinZ, z); cell.MaxZ = Math.Max(cell.MaxZ, z);
             // Cell is a struct, so the widened copy must be written back or the change is lost.
-            _cells[k] = c;
+            _cells[key] = cell;
         }
-        else if (_cells.Count < 4096) _cells[k] = new Cell { MinX=x,MaxX=x,MinY=y,MaxY=y,MinZ=z,MaxZ=z };
+        else if (_cells.Count < 4096) _cells[key] = new Cell { MinX=x,MaxX=x,MinY=y,MaxY=y,MinZ=z,MaxZ=z };
     }
     public float Gain(float now, float x, float y, float z, float eyeX, float eyeY, float eyeZ, float range, float margin) {
         if (!float.IsFinite(now) || !Finite(x,y,z) || !Finite(eyeX,eyeY,eyeZ) || !float.IsFinite(range) || !float.IsFinite(margin)) return 0;
@@ -58,21 +58,21 @@ internal sealed class ScanCoverage
             var radius = (int)Math.Ceiling(margin / 2);
             var maximumGap = margin * margin;
             for (var dx = -radius; dx <= radius; dx++) {
-                var nearX = (origin.Item1 + dx) * 2f;
+                var nearX = (origin.X + dx) * 2f;
                 // Distance from the point to this cube's 2-unit slab on x, zero inside it; cubes
                 // farther than margin are skipped before any lookup.
                 var gapX = Math.Max(0, Math.Max(nearX - x, x - (nearX + 2)));
                 if (gapX * gapX > maximumGap) continue;
                 for (var dy = -radius; dy <= radius; dy++) {
-                    var nearY = (origin.Item2 + dy) * 2f;
+                    var nearY = (origin.Y + dy) * 2f;
                     var gapY = Math.Max(0, Math.Max(nearY - y, y - (nearY + 2)));
                     var xySq = gapX * gapX + gapY * gapY;
                     if (xySq > maximumGap) continue;
                     for (var dz = -radius; dz <= radius; dz++) {
-                        var nearZ = (origin.Item3 + dz) * 2f;
+                        var nearZ = (origin.Z + dz) * 2f;
                         var gapZ = Math.Max(0, Math.Max(nearZ - z, z - (nearZ + 2)));
                         if (xySq + gapZ * gapZ > maximumGap) continue;
-                        if (!_cells.TryGetValue((origin.Item1 + dx, origin.Item2 + dy, origin.Item3 + dz), out var cell)) continue;
+                        if (!_cells.TryGetValue((origin.X + dx, origin.Y + dy, origin.Z + dz), out var cell)) continue;
                         // Distance to the box of recorded hits, not to the whole cube, so a mostly
                         // empty cube does not hide points.
                         var hitX = Math.Max(0, Math.Max(cell.MinX - x, x - cell.MaxX));
@@ -96,7 +96,7 @@ internal sealed class ScanCoverage
     /// <summary>
     /// Floor, not truncation, so -0.5 falls in cube -1 and 0.5 in cube 0 instead of both in 0.
     /// </summary>
-    static (int, int, int) Key(float x, float y, float z) => ((int)MathF.Floor(x / 2), (int)MathF.Floor(y / 2), (int)MathF.Floor(z / 2));
+    static (int X, int Y, int Z) Key(float x, float y, float z) => ((int)MathF.Floor(x / 2), (int)MathF.Floor(y / 2), (int)MathF.Floor(z / 2));
     private struct Cell { public float MinX, MinY, MinZ, MaxX, MaxY, MaxZ; }
     static float Squared(float x, float y, float z) => x*x + y*y + z*z;
     /// <summary>

@@ -29,8 +29,8 @@ internal sealed class Settings {
     MelonPreferences_Entry<bool> _desktopVoiceMeter, _vrVoiceMeter;
     MelonPreferences_Entry<bool> _runningReveal;
     MelonPreferences_Entry<float> _detectionMargin;
-    MelonPreferences_Entry<float> _continuousRange, _continuousDuration;
-    MelonPreferences_Entry<int> _continuousColor, _dotShape, _radarDirection;
+    MelonPreferences_Entry<float> _radarRange, _radarDuration;
+    MelonPreferences_Entry<int> _radarColor, _dotShape, _radarDirection;
     MelonPreferences_Entry<bool> _radarPlayers, _radarObjects, _radarNpcs;
     MelonPreferences_Entry<float> _radarLifetime, _radarSpacing;
 
@@ -432,9 +432,9 @@ internal sealed class Settings {
     public int FootprintLimit => PerformanceLevel == 0 ? 32 : PerformanceLevel == 2 ? 128 : 64;
     public int TracerLimit => PerformanceLevel == 0 ? 32 : PerformanceLevel == 2 ? 128 : 64;
     public int PlayerRayBudget => PerformanceLevel == 0 ? 2 : PerformanceLevel == 2 ? 6 : 4;
-    public float RadarRange { get => Bound(_continuousRange.Value, 24f, 4f, 100f); set => _continuousRange.Value = Bound(value, 24f, 4f, 100f); }
-    public float RadarDuration { get => Bound(_continuousDuration.Value, 6f, 2f, 30f); set => _continuousDuration.Value = Bound(value, 6f, 2f, 30f); }
-    public ScanColor RadarColor { get => ScanStyle.ValidColor((ScanColor)_continuousColor.Value); set => _continuousColor.Value = (int)ScanStyle.ValidColor(value); }
+    public float RadarRange { get => Bound(_radarRange.Value, 24f, 4f, 100f); set => _radarRange.Value = Bound(value, 24f, 4f, 100f); }
+    public float RadarDuration { get => Bound(_radarDuration.Value, 6f, 2f, 30f); set => _radarDuration.Value = Bound(value, 6f, 2f, 30f); }
+    public ScanColor RadarColor { get => ScanStyle.ValidColor((ScanColor)_radarColor.Value); set => _radarColor.Value = (int)ScanStyle.ValidColor(value); }
     public float RadarSpacing { get => Bound(_radarSpacing.Value, .4f, .2f, 2f); set => _radarSpacing.Value = Bound(value, .4f, .2f, 2f); }
     public DotShape Shape { get => DotShapes.Valid((DotShape)_dotShape.Value); set => _dotShape.Value = (int)DotShapes.Valid(value); }
     /// <summary>
@@ -474,9 +474,9 @@ internal sealed class Settings {
             density.Value = 1;
         }
         _radarLifetime = _category.CreateEntry("RadarDotLifetime", 1.2f);
-        _continuousRange = _category.CreateEntry("ContinuousRange", 24f);
-        _continuousDuration = _category.CreateEntry("ContinuousDuration", 6f);
-        _continuousColor = _category.CreateEntry("ContinuousColor", 0);
+        _radarRange = _category.CreateEntry("ContinuousRange", 24f);
+        _radarDuration = _category.CreateEntry("ContinuousDuration", 6f);
+        _radarColor = _category.CreateEntry("ContinuousColor", 0);
         _impactGlow = _category.CreateEntry("ImpactSurfaceGlow", false);
         _impactGlowRadius = _category.CreateEntry("ImpactGlowRadius", 1f);
         _impactGlowLifetime = _category.CreateEntry("ImpactGlowLifetime", 2.5f);

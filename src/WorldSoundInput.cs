@@ -65,12 +65,12 @@ internal sealed class WorldSoundInput : IDisposable
             }
 
             Vector3 origin = surfaceEmission?.Origin ?? source.transform.position;
-            float distance = _hasHead ? (origin - _lastHead).sqrMagnitude : 0;
+            float distanceSquared = _hasHead ? (origin - _lastHead).sqrMagnitude : 0;
             float range = Mathf.Clamp(_settings.WorldRange, 1, 3000);
             // When the surface can still be resolved, the transform position may not be where the
             // sound really comes from, so an out-of-range transform is not rejected here.
             bool resolveSurface = surfaceEmission is null && _resolveSurface is not null;
-            if (!float.IsFinite(distance) || (distance > range * range && !resolveSurface))
+            if (!float.IsFinite(distanceSquared) || (distanceSquared > range * range && !resolveSurface))
             {
                 return;
             }
@@ -113,7 +113,7 @@ internal sealed class WorldSoundInput : IDisposable
                 state.PlaybackClip == clip &&
                 (state.PlaybackOrigin - origin).sqrMagnitude < .000001f;
             state.LastNotification = now;
-            state.DistanceSquared = distance;
+            state.DistanceSquared = distanceSquared;
             // A new start silences the state and clears the cooldown so the very first loud read
             // can fire at once.
             if (!sameStart)
@@ -447,11 +447,11 @@ internal sealed class WorldSoundInput : IDisposable
         {
             surface = _resolveSurface?.Invoke(echo.Time, source);
         }
-        NpcSoundEmission? sample = surface as NpcSoundEmission;
+        NpcSoundEmission? npcEmission = surface as NpcSoundEmission;
         if (surface is null)
         {
-            sample = _npcSources.Capture(echo.Time, source);
-            surface = sample;
+            npcEmission = _npcSources.Capture(echo.Time, source);
+            surface = npcEmission;
         }
         Vector3 origin = surface?.Origin ?? echo.Origin;
         float strength = echo.Strength;
@@ -473,7 +473,7 @@ internal sealed class WorldSoundInput : IDisposable
             strength = Mathf.Lerp(.3f, 1, Mathf.Clamp01(level / (threshold * 5)));
         }
         emit(new EchoEvent(origin, strength, EchoKind.World,
-            echo.Time, -1, source, sample, surface));
+            echo.Time, -1, source, npcEmission, surface));
     }
 
     private static void ClearPlayback(SourceState state)
@@ -517,16 +517,16 @@ internal sealed class WorldSoundInput : IDisposable
                     Vector3 origin = state.HasPlayback
                         ? state.PlaybackOrigin
                         : source.transform.position;
-                    float distance = (origin - head).sqrMagnitude;
+                    float distanceSquared = (origin - head).sqrMagnitude;
                     bool deferred = state.HasPlayback && state.PlaybackSurface is null &&
                         !state.PlaybackResolutionAttempted && _resolveSurface is not null;
-                    if (!float.IsFinite(distance) ||
-                        (distance > maximumDistance && !deferred))
+                    if (!float.IsFinite(distanceSquared) ||
+                        (distanceSquared > maximumDistance && !deferred))
                     {
                         continue;
                     }
-                    state.DistanceSquared = distance;
-                    int insert = FindInsertion(distance);
+                    state.DistanceSquared = distanceSquared;
+                    int insert = FindInsertion(distanceSquared);
                     if (insert < MaximumSources)
                     {
                         if (_nextSources.Count == MaximumSources)
@@ -584,11 +584,11 @@ internal sealed class WorldSoundInput : IDisposable
         _sources.AddRange(_nextSources);
         // The ID map is rebuilt only from kept sources, so evicted states lose their mapping.
         _byId.Clear();
-        foreach (SourceState source in _sources)
+        foreach (SourceState state in _sources)
         {
-            if (source.Source != null)
+            if (state.Source != null)
             {
-                _byId[source.Source.GetInstanceID()] = source;
+                _byId[state.Source.GetInstanceID()] = state;
             }
         }
         if (_cursor >= _sources.Count)
