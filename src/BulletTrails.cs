@@ -81,7 +81,7 @@ internal sealed class BulletTrails : IDisposable
             var bullet = Vector3.Lerp(safeStart, safeEnd, style.HeadEnd);
             // Width grows with distance so far tracers stay visible, with a minimum of 0.018; for
             // example, at 100 m it is 0.055, then scaled by the projection.
-            float fade = (float)Math.Max(.018, length * .00055f) * projection;
+            float fade = Math.Max(.018f, length * .00055f) * projection;
             _batch.TaperedLine(bullet, tail, fade * .2f, fade * 3f, new Color(.1f, .4f, 1f, 0), new Color(.15f, .8f, 1f, style.Alpha * .32f), origin);
             _batch.TaperedLine(bullet, tail, fade * .08f, fade, new Color(.3f, .65f, 1f, style.Alpha * .08f), new Color(.9f, .98f, 1f, style.Alpha), origin);
             // Once a hitting tracer has fully arrived, the impact fade replaces its own alpha for

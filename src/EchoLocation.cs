@@ -119,7 +119,7 @@ internal static class FootprintShape {
 // Version-tolerant LabFusion bridge. Fusion voice packets provide remote
 // occupancy/amplitude; the shared head-scan occlusion gate controls revelation.
 internal sealed class FusionBridge {
-	private readonly Settings _settings; private readonly ScanCoverage _coverage; private System.Reflection.PropertyInfo? _sourceAmplitude; private readonly Action<string> _warning;
+	private readonly Settings _settings; private readonly ScanCoverage _coverage; private PropertyInfo? _sourceAmplitude; private readonly Action<string> _warning;
 	internal bool LocalLevelAvailable { get; private set; }
 	private Func<float>? _localAmplitude;
 	/// <summary>
@@ -129,7 +129,7 @@ internal sealed class FusionBridge {
 	internal bool CanUseStandalone { get { try { return !Present || (!_failed && _hasServer != null && !_hasServer()); } catch { return false; } } }
 	private Func<bool>? _hasServer, _isMuted, _isDeafened, _canTalk;
 	private Func<byte>? _localID;
-	private System.Reflection.PropertyInfo? _manager, _voices, _sourcePlaying, _sourceID, _sourceAudio;
+	private PropertyInfo? _manager, _voices, _sourcePlaying, _sourceID, _sourceAudio;
 	internal string Status { get; private set; } = "Standalone microphone";
 	internal string Diagnostics => $"Fusion {_build}; local={Status}; remote={_remoteFailure ?? (Present ? "ready" : "not loaded")}; sources={_remoteSources}, covered={_coveredSources}, speaking={_speakingSources}, peak={_remotePeak:F4}; {_playbackStatus}";
 	internal bool Present { get; private set; }
@@ -158,7 +158,7 @@ internal sealed class FusionBridge {
 		_nextDiscovery = now + (_failed ? 10 : 1);
 		foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies()) if (string.Equals(assembly.GetName().Name, "LabFusion", StringComparison.Ordinal)) { Bind(assembly); return; }
 	}
-	internal void Bind(System.Reflection.Assembly assembly) {
+	internal void Bind(Assembly assembly) {
 		Present = true; _build = assembly.GetName().Name + " " + assembly.GetName().Version;
 		_localFailure = _remoteFailure = null;
 		try {
@@ -255,7 +255,7 @@ internal sealed class FusionBridge {
 		// Runtime warnings are limited to one every ten seconds of game time.
 		if (_now >= _nextRuntimeWarning) { _nextRuntimeWarning = _now + 10; _warning(message + error.GetBaseException().Message); }
 	}
-	private static Type RequiredType(System.Reflection.Assembly assembly, string name) => assembly.GetType(name, true)!;
+	private static Type RequiredType(Assembly assembly, string name) => assembly.GetType(name, true)!;
 	private static PropertyInfo RequiredProperty(Type type, string name) => type.GetProperty(name, BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance) ?? throw new MissingMemberException(type.FullName, name);
 	private static Func<T> StaticGetter<T>(Type type, string name) => RequiredProperty(type, name).GetMethod!.CreateDelegate<Func<T>>();
 	private static float Sanitize(float level) => !float.IsFinite(level) ? 0 : Mathf.Clamp01(level);

@@ -211,7 +211,7 @@ internal sealed class EchoRenderer : IDisposable
         // Other sounds scale from 55% of the configured rays at zero strength up to 100% at full
         // strength, with a minimum of 16.
         int desiredRays = clap
-            ? System.Math.Clamp(rayCount * 2, 256, 16384)
+            ? Math.Clamp(rayCount * 2, 256, 16384)
             : Mathf.Max(16, Mathf.RoundToInt(rayCount * Mathf.Lerp(0.55f, 1f, relativeClarity)));
         if (automatic) desiredRays = Math.Min(desiredRays, _settings.AutomaticRayLimit);
         // This is the number of bits for ReverseLowBits. For example, 300 rays need 9 bits,

@@ -526,7 +526,7 @@ public sealed class EcholocationMod : MelonMod
       }
 
       LoggerInstance.Msg(
-         $"Enabled={_settings!.Enabled}; mode={_settings!.Mode}; rig={_active}; renderer={_renderer!.Ready}; dots={_renderer.DotCount}");
+         $"Enabled={_settings!.Enabled}; mode={_settings.Mode}; rig={_active}; renderer={_renderer!.Ready}; dots={_renderer.DotCount}");
       LoggerInstance.Msg(
          $"Vision: {_renderer.VisionStatus}; blackout setting={_settings.Blackout}");
       LoggerInstance.Msg(

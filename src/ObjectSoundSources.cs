@@ -115,7 +115,7 @@ internal sealed class ObjectSoundSources
         _discoveryComplete = true;
     }
 
-    private static bool Matches(Il2CppSLZ.Marrow.Audio.ManagedAudioPlayer managed, AudioSource source)
+    private static bool Matches(ManagedAudioPlayer managed, AudioSource source)
     {
         if (managed == null) return false;
         AudioPlayer player = managed._ap;

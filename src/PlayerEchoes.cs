@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Il2CppInterop.Runtime.Injection;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Audio;
 using Il2CppSLZ.Marrow.Combat;
@@ -24,7 +25,7 @@ namespace Echolocation
         private bool _npcsFirst;
         private readonly FootprintRenderer _footprints;
         private readonly VisibilityRaycaster _rays = new VisibilityRaycaster();
-        private readonly Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<RaycastHit> _groundHits = new(16);
+        private readonly Il2CppStructArray<RaycastHit> _groundHits = new(16);
         private readonly Dictionary<int, State> _states = new();
         private readonly HashSet<int> _seen = new();
         private readonly List<int> _removed = new();
@@ -236,7 +237,7 @@ namespace Echolocation
         private sealed class CachedMesh
         {
             internal Renderer Renderer; internal Mesh Source; internal Mesh Mesh; internal Transform AvatarRoot; internal Transform RootBone; internal Vector3 BakedScale;
-            internal bool BoundsValidated; internal int Vertices; internal Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Color> White; internal float LastSeen;
+            internal bool BoundsValidated; internal int Vertices; internal Il2CppStructArray<Color> White; internal float LastSeen;
             internal Matrix4x4 PendingScanMatrix;
             internal Matrix4x4 ScanMatrix;
             internal bool HasScanMatrix;
@@ -363,7 +364,7 @@ namespace Echolocation
                             // vertex count changes.
                             if (cached.White == null || cached.White.Length != bakedVertices)
                             {
-                                cached.White = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Color>(bakedVertices);
+                                cached.White = new Il2CppStructArray<Color>(bakedVertices);
                                 cached.White.AsSpan().Fill(Color.white);
                             }
                             cached.Mesh.SetColors(cached.White);
@@ -410,8 +411,8 @@ namespace Echolocation
                     for (int m = 0; m < cached.Mesh.subMeshCount; m++)
                     {
                         if (limit <= 0 || _draws <= 0) break;
-                        UnityEngine.Graphics.DrawMesh(cached.Mesh, transform, _material, 0, null, m, _block, UnityEngine.Rendering.ShadowCastingMode.Off, false, null,
-                            UnityEngine.Rendering.LightProbeUsage.Off, null); _draws--; limit--;
+                        Graphics.DrawMesh(cached.Mesh, transform, _material, 0, null, m, _block, ShadowCastingMode.Off, false, null,
+                            LightProbeUsage.Off, null); _draws--; limit--;
                     }
                     // Counts renderers that issued at least one draw, not submeshes.
                     if (_draws < before) drawn++;

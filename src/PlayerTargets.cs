@@ -207,8 +207,7 @@ internal sealed class PlayerTargets
             _rigManager = Property(refs, "RigManager"); _head = Property(refs, "Head");
             // The field is assigned last so that a metadata failure leaves it null and the next
             // refresh retries binding.
-            FieldInfo players = entity!.GetField("Players", BindingFlags.Static | BindingFlags.Public) ?? throw new MissingFieldException(entity.FullName, "Players");
-            _players = players;
+            _players = entity.GetField("Players", BindingFlags.Static | BindingFlags.Public) ?? throw new MissingFieldException(entity.FullName, "Players");
             return;
         }
     }

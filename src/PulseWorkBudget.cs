@@ -14,9 +14,8 @@ internal static class PulseWorkBudget
     }
     public static int DotLimit(int quality, int requested)
     {
-        int configured = requested;
         int maximum = quality switch { 0 => 2048, 2 => 8192, _ => 4096 };
-        return Math.Clamp(configured, 512, maximum);
+        return Math.Clamp(requested, 512, maximum);
     }
     public static double Milliseconds(int quality) => quality switch { 0 => .6d, 2 => 1.4d, _ => 1d };
 }
