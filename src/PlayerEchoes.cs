@@ -444,10 +444,10 @@ namespace Echolocation
             // Warns only on the first and sixth failure to avoid repeating the message.
             if (_attempts == 1 || _attempts == 6) _warning("Player echo highlight shader unavailable.");
         }
-        private void EvictOldest() { int target = 0; float oldest = float.PositiveInfinity; foreach (var pair in _meshes) if (pair.Value.LastSeen < oldest) { oldest = pair.Value.LastSeen; target = pair.Key; } Remove(target); }
-        private void Remove(int key) { if (_meshes.TryGetValue(key, out var mesh)) { if (mesh.Mesh != null) UnityEngine.Object.Destroy(mesh.Mesh); _cachedVertices -= mesh.Vertices; _meshes.Remove(key); } }
+        private void EvictOldest() { int oldestKey = 0; float oldest = float.PositiveInfinity; foreach (var pair in _meshes) if (pair.Value.LastSeen < oldest) { oldest = pair.Value.LastSeen; oldestKey = pair.Key; } Remove(oldestKey); }
+        private void Remove(int key) { if (_meshes.TryGetValue(key, out var cached)) { if (cached.Mesh != null) UnityEngine.Object.Destroy(cached.Mesh); _cachedVertices -= cached.Vertices; _meshes.Remove(key); } }
         internal void Reset() { _work.Reset();
-            foreach (var mesh in _meshes.Values) if (mesh.Mesh != null) UnityEngine.Object.Destroy(mesh.Mesh);
+            foreach (var cached in _meshes.Values) if (cached.Mesh != null) UnityEngine.Object.Destroy(cached.Mesh);
             _meshes.Clear(); _cachedVertices = 0; _attempts = 0; _nextAttempt = _nextCleanup = 0;
             if (_voiceMarker != null) UnityEngine.Object.Destroy(_voiceMarker); _voiceMarker = null; }
         /// <summary>
