@@ -22,9 +22,7 @@ internal sealed class EchoRenderer : IDisposable
     private const float GoldenAngle = 2.39996310f;
     private const int ShaderAttempts = 6;
     private const int AutomaticRaysPerPulse = 512;
-    private const int AutomaticRaysPerFrame = 256;
     private const int EmitterSurfaceRayLimit = 128;
-    private const float AutomaticLifetime = 0.85f;
     private const float AutomaticDotSpacing = 0.09f;
     private const int ColliderCacheLimit = 512;
     private const int DefaultDotRenderQueue = 3001;
